@@ -1,0 +1,51 @@
+using Laerdal.Events.Models.Base;
+using Laerdal.Events.Models.Common;
+using Lleap.Common.Configs;
+using Lleap.Common.Configs.SharedConfigurations;
+using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
+using Lleap.EventHub.Handler.Services.LleapSimulationEventHubHandler;
+using Newtonsoft.Json;
+using System.Timers;
+using System.Reflection;
+
+namespace LLEAP.ClientServer.Util
+{
+    public class TelemetryDirectSendManager
+    {
+        static readonly TelemetryDirectSendManager _instance = new TelemetryDirectSendManager();
+        readonly LleapSimulationEventHubHandlerService? _handler = LleapSimulationEventHubHandlerService.Instance(System.Reflection.Assembly.GetExecutingAssembly());
+
+        private const string MAIN_APPLICATION = "ri_app";
+
+        public static TelemetryDirectSendManager Get()
+        {
+
+            return _instance;
+        }
+
+        private TelemetryDirectSendManager()
+        {
+
+
+        }
+
+
+        public void SendApplicationStartEvent(long startTimestamp, long readyTimestamp)
+        {
+
+            var event1 = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationStartEvent(startTimestamp, readyTimestamp), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
+            SendEvent(event1);
+        }
+        public void SendApplicationEndEvent(bool dueToError)
+        {
+
+            var event1 = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
+            SendEvent(event1);
+        }
+        private void SendEvent<T>(Laerdal.Events.Models.Base.Event<T> data)
+            where T : class
+        {
+            _handler?.SendEventAsync(data);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Krugertech.IO.Smart;
+
+namespace LLEAP.ClientServer.Util
+{
+    [Serializable]
+    internal class LinkboxRelayRequest
+    {
+        public String httpUrl;
+        public String httpContent;
+        public String keys;
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Krugertech.IO.Smart;
+
+namespace LLEAP.ClientServer.Util
+{
+    [Serializable]
+    internal class LinkboxRelayResponse
+    {
+        public int httpStatusCode;
+        public string httpContent;
+        public String keys;
+    }
+}
