@@ -1,0 +1,7 @@
+namespace Lleap.Common.Configs.SharedConfigurations
+{
+    public interface IBaseFolders
+    {
+        string DataFolder { get; }
+    }
+}
