@@ -65,7 +65,7 @@ namespace Lleap.Common.Configs
             return settings;
         }
 
-        public class SettingsProxy : DispatchProxy
+        private class SettingsProxy : DispatchProxy
         {
             internal ConfigStore? Store { get; set; }
 
