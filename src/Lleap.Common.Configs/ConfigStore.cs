@@ -14,6 +14,7 @@ namespace Lleap.Common.Configs
         private const string SETTINGS_FILE_NAME = "LleapSettings.json";
 
         private readonly Action<string>? _logger;
+        private readonly Lazy<JToken?> _root;
 
         public string FilePath { get; }
 
@@ -29,6 +30,7 @@ namespace Lleap.Common.Configs
         {
             _logger = logger;
             FilePath = filePath;
+            _root = new Lazy<JToken?>(ReadFile);
         }
 
         /// <summary>
@@ -36,20 +38,24 @@ namespace Lleap.Common.Configs
         /// </summary>
         public string? GetValue(string key)
         {
+            var token = _root.Value?.SelectToken(key);
+            if (token == null || token.Type == JTokenType.Null)
+                return null;
+            return token.Type == JTokenType.String ? (string?)token : token.ToString(Formatting.None);
+        }
+
+        private JToken? ReadFile()
+        {
             if (!File.Exists(FilePath))
                 return null;
 
             try
             {
-                var root = JsonConvert.DeserializeObject<JToken>(File.ReadAllText(FilePath), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-                var token = root?.SelectToken(key);
-                if (token == null || token.Type == JTokenType.Null)
-                    return null;
-                return token.Type == JTokenType.String ? (string?)token : token.ToString(Formatting.None);
+                return JsonConvert.DeserializeObject<JToken>(File.ReadAllText(FilePath), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             }
             catch (JsonException e)
             {
-                _logger?.Invoke($"Failed to read {key} from {FilePath}: {e.Message}");
+                _logger?.Invoke($"Failed to read {FilePath}: {e.Message}");
                 return null;
             }
         }
