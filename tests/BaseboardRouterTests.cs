@@ -35,6 +35,21 @@ namespace LLEAP.ClientServer.Util.Tests
             }
         }
 
+        private static NameValueCollection Settings(int baseboardMainPort, int baseboardServicePort, int routerMainPort, int routerServicePort)
+        {
+            return new NameValueCollection
+            {
+                ["BaseboardAddress"] = "127.0.0.1",
+                ["BaseboardMainPort"] = baseboardMainPort.ToString(),
+                ["BaseboardServicePort"] = baseboardServicePort.ToString(),
+                ["BaseboardRouterMainPort"] = routerMainPort.ToString(),
+                ["BaseboardRouterServicePort"] = routerServicePort.ToString(),
+                ["BaseboardConnectionTimeout"] = "2000",
+                ["BaseboardTempLogFile"] = "baseboardlog.txt",
+                ["BaseboardIterationSleepDuration"] = "5"
+            };
+        }
+
         [Fact]
         public void BothRouterPortsReachTheBaseboardAndBringItsAnswerBack()
         {
@@ -45,23 +60,24 @@ namespace LLEAP.ClientServer.Util.Tests
             int routerMainPort = Loopback.FreePort();
             int routerServicePort = Loopback.FreePort();
 
-            BaseboardRouter.StartRouter(new NameValueCollection
-            {
-                ["BaseboardAddress"] = "127.0.0.1",
-                ["BaseboardMainPort"] = mainBaseboard.Port.ToString(),
-                ["BaseboardServicePort"] = serviceBaseboard.Port.ToString(),
-                ["BaseboardRouterMainPort"] = routerMainPort.ToString(),
-                ["BaseboardRouterServicePort"] = routerServicePort.ToString(),
-                ["BaseboardConnectionTimeout"] = "2000",
-                ["BaseboardTempLogFile"] = "baseboardlog.txt",
-                ["BaseboardIterationSleepDuration"] = "5"
-            });
+            BaseboardRouter.StartRouter(Settings(mainBaseboard.Port, serviceBaseboard.Port, routerMainPort, routerServicePort));
 
             Assert.Equal("start scenario", Exchange(routerMainPort, "start scenario"));
             Assert.Equal("start scenario", mainBaseboard.Received.Take());
             Assert.Equal("read log", Exchange(routerServicePort, "read log"));
             Assert.Equal("read log", serviceBaseboard.Received.Take());
             Assert.Contains("Starting baseboard router", File.ReadAllText(Path.Combine(tmp, "baseboardlog.txt")));
+        }
+
+        [Fact]
+        public void ClientIsClosedWhileTheBaseboardIsOffline()
+        {
+            Environment.SetEnvironmentVariable("TMP", Directory.CreateTempSubdirectory("lleap-tmp").FullName);
+            int routerMainPort = Loopback.FreePort();
+
+            BaseboardRouter.StartRouter(Settings(Loopback.FreePort(), Loopback.FreePort(), routerMainPort, Loopback.FreePort()));
+
+            Assert.ThrowsAny<IOException>(() => Exchange(routerMainPort, "start scenario"));
         }
 
         [Fact]

@@ -97,8 +97,8 @@ namespace LLEAP.ClientServer.Util.Tests
             FirewallManager.RepairClientFirewall(isPM, FirewallManager.CheckClientFirewall(isPM).Item2);
 
             Assert.Equal(new[] { missing }, FirewallManager.CheckClientFirewall(isPM).Item2);
-            Assert.Contains($"cd {serviceFolder}", _firewall.Commands);
-            Assert.Equal(Path.Combine(serviceFolder, script) + " /T=Firewall /A=Create", _firewall.Commands[^1]);
+            Assert.Contains($"cd \"{serviceFolder}\"", _firewall.Commands);
+            Assert.Equal($"\"{Path.Combine(serviceFolder, script)}\" /T=Firewall /A=Create", _firewall.Commands[^1]);
         }
     }
 }

@@ -77,6 +77,12 @@ namespace LLEAP.ClientServer.Util.Tests
             Assert.Equal("2", exported.Element("NetworkType")!.Value);
             Assert.Equal("1", exported.Element("AuthenType")!.Value);
             Assert.Equal("4", exported.Element("Encryption")!.Value);
+
+            JObject withoutChannel = AccessPoint(0, NIC_ID);
+            ((JObject)withoutChannel["Profile"]!["Station"]!["DEFAULT"]!).Remove("Channel");
+            UseRegistryWithAdapter(withoutChannel);
+            settings.ReadSettingsFromRegistry();
+            Assert.Equal("0", Export(settings).Element("Channel")!.Value);
         }
 
         [Fact]

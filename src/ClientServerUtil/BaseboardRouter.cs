@@ -63,7 +63,14 @@ namespace LLEAP.ClientServer.Util
             TcpClient tcpClient = (TcpClient)client;
             TcpClient baseboardClient = new TcpClient();
 
-            baseboardClient.Connect(baseboardAddress, baseboardPort);
+            try
+            {
+                baseboardClient.Connect(baseboardAddress, baseboardPort);
+            }
+            catch(SocketException e)
+            {
+                Log("Could not connect to baseboard with exception message: " + e.Message);
+            }
             if(baseboardClient.Connected)
             {
                 Log("Connected to baseboard");

@@ -126,10 +126,10 @@ namespace LLEAP.ClientServer.Util
             sb.Append($"{drive}:&");
 
             // Change Directory
-            sb.Append("cd " + folder + "&");
+            sb.Append("cd \"" + folder + "\"&");
 
             // Create Rules
-            sb.Append(script + " /T=Firewall /A=Create");
+            sb.Append("\"" + script + "\" /T=Firewall /A=Create");
 
             AbstractionsProvider.CommandLine.RunAs(sb.ToString());
         }

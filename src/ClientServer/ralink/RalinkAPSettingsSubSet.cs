@@ -191,7 +191,7 @@ namespace LLEAP.ClientServer.Util
                     Encryption = defaultStationKey.GetValue("Encryption", 0).ToString();
                     AuthenType = defaultStationKey.GetValue("AuthenType", 0).ToString(); // 0=OPEN, 1=SHARED  
                     NetworkType = defaultStationKey.GetValue("NetworkType", 1).ToString();
-                    Channel = defaultStationKey.GetValue("Channel", null).ToString();
+                    Channel = defaultStationKey.GetValue("Channel", 0).ToString();
 
                     // Validity Check for SSID - we have a safe default here
                     if (SSID == null || SSID.Length == 0)
