@@ -33,14 +33,14 @@ namespace LLEAP.ClientServer.Util
         public void SendApplicationStartEvent(long startTimestamp, long readyTimestamp)
         {
 
-            var event1 = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationStartEvent(startTimestamp, readyTimestamp), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
-            SendEvent(event1);
+            var startEvent = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationStartEvent(startTimestamp, readyTimestamp), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
+            SendEvent(startEvent);
         }
         public void SendApplicationEndEvent(bool dueToError)
         {
 
-            var event1 = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
-            SendEvent(event1);
+            var endEvent = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
+            SendEvent(endEvent);
         }
         private void SendEvent<T>(Laerdal.Events.Models.Base.Event<T> data)
             where T : class

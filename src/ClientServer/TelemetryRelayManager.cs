@@ -83,39 +83,39 @@ namespace LLEAP.ClientServer.Util
         public void SendApplicationStartEvent(long startTimestamp, long readyTimestamp, string applicationName, string deviceSerial)
         {
 
-            var event1 = ApplicationSessionManager.Get().MakeApplicationStartEvent(startTimestamp, readyTimestamp);
-            event1.Context = _contextObject;
-            SendEvent(event1, applicationName, deviceSerial);            
+            var startEvent = ApplicationSessionManager.Get().MakeApplicationStartEvent(startTimestamp, readyTimestamp);
+            startEvent.Context = _contextObject;
+            SendEvent(startEvent, applicationName, deviceSerial);            
         }
         public void SendApplicationEndEvent( bool dueToError, string applicationName, string deviceSerial)
         {
-            var event1 = ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError);
-            event1.Context = _contextObject;
-            SendEvent(event1, applicationName, deviceSerial);
+            var endEvent = ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError);
+            endEvent.Context = _contextObject;
+            SendEvent(endEvent, applicationName, deviceSerial);
         }
 
         public void SendSystemDiskEvent(SmartDriveStatusManager.SmartDiskData smartDriveData, string deviceSerial)
         {
-            var event1 = new Laerdal.Events.Models.Modules.SystemDisk();
-            event1.DeviceModel = smartDriveData.device_model;
-            event1.FirmWareVersion = smartDriveData.firmware_version;
-            event1.HaveSmartSupport = smartDriveData.smart_support_is == SmartDriveStatusManager.SmartDiskData.SMART_SUPPORT_AVAILABLE;
-            event1.HostWrites32Mib = smartDriveData.host_writes_32MiB ?? -1;
-            event1.IsRepairRequired = smartDriveData.is_repair_required ?? default;
-            event1.ModelFamily = smartDriveData.model_family;
-            event1.ModuleEventSendingTrigger = Laerdal.Events.Models.Enums.Module.ModuleEventSendingTrigger.EventSent;
-            event1.PowerOnHours = smartDriveData.power_on_hours ?? -1;
-            event1.RemainingLifetimePercentage = smartDriveData.remaining_lifetime_perc ?? -1;
-            event1.SerialNumber = smartDriveData.serial_number;
-            event1.SmartSupportEnabled = smartDriveData.smart_support_enabled ?? default;
-            event1.SpareBlockCount = smartDriveData.spare_block_count ?? -1;
-            event1.TemperatureCelsius = smartDriveData.temperature_celsius ?? -1;
-            event1.TotalBadBlockCount = smartDriveData.total_bad_block_count ?? -1;
-            event1.Uid = smartDriveData.uuid;
+            var diskEvent = new Laerdal.Events.Models.Modules.SystemDisk();
+            diskEvent.DeviceModel = smartDriveData.device_model;
+            diskEvent.FirmWareVersion = smartDriveData.firmware_version;
+            diskEvent.HaveSmartSupport = smartDriveData.smart_support_is == SmartDriveStatusManager.SmartDiskData.SMART_SUPPORT_AVAILABLE;
+            diskEvent.HostWrites32Mib = smartDriveData.host_writes_32MiB ?? -1;
+            diskEvent.IsRepairRequired = smartDriveData.is_repair_required ?? default;
+            diskEvent.ModelFamily = smartDriveData.model_family;
+            diskEvent.ModuleEventSendingTrigger = Laerdal.Events.Models.Enums.Module.ModuleEventSendingTrigger.EventSent;
+            diskEvent.PowerOnHours = smartDriveData.power_on_hours ?? -1;
+            diskEvent.RemainingLifetimePercentage = smartDriveData.remaining_lifetime_perc ?? -1;
+            diskEvent.SerialNumber = smartDriveData.serial_number;
+            diskEvent.SmartSupportEnabled = smartDriveData.smart_support_enabled ?? default;
+            diskEvent.SpareBlockCount = smartDriveData.spare_block_count ?? -1;
+            diskEvent.TemperatureCelsius = smartDriveData.temperature_celsius ?? -1;
+            diskEvent.TotalBadBlockCount = smartDriveData.total_bad_block_count ?? -1;
+            diskEvent.Uid = smartDriveData.uuid;
 
             
 
-            SendEvent(event1, MAIN_APPLICATION, deviceSerial);
+            SendEvent(diskEvent, MAIN_APPLICATION, deviceSerial);
         }
 
         private Context CreateContextData()
@@ -146,15 +146,15 @@ namespace LLEAP.ClientServer.Util
                     {
                         try
                         {
-                            var lbTestElectrodes = Encoding.UTF8.GetBytes(lbRelay.httpContent);
+                            var contentBytes = Encoding.UTF8.GetBytes(lbRelay.httpContent);
                             var webRequest = WebRequest.Create(lbRelay.httpUrl);
                             webRequest.Timeout = 3000;
                             webRequest.Method = "POST";
                             webRequest.ContentType = "application/json";
-                            webRequest.ContentLength = lbTestElectrodes.Length;
+                            webRequest.ContentLength = contentBytes.Length;
                             
                             Stream stream = webRequest.GetRequestStream();
-                            stream.Write(lbTestElectrodes, 0, lbTestElectrodes.Length);
+                            stream.Write(contentBytes, 0, contentBytes.Length);
                             stream.Close();
 
                             webRequest.BeginGetResponse((o) =>
@@ -206,8 +206,8 @@ namespace LLEAP.ClientServer.Util
         public void Create3GRelayRequest<T>(T data, string applicationName, string? deviceSerial)
             where T : class
         {
-            var relatedData = IoTEvent.MakeEvent(data, applicationName, ApplicationSessionManager.Get().ApplicationSessionId, deviceSerial);
-            var serializedData = JsonConvert.SerializeObject(relatedData);
+            var iotEvent = IoTEvent.MakeEvent(data, applicationName, ApplicationSessionManager.Get().ApplicationSessionId, deviceSerial);
+            var serializedData = JsonConvert.SerializeObject(iotEvent);
             File.WriteAllText(Path.Combine(_cacheFolder, $"{typeof(T).Name}{TYPE_SEPARATOR}{Guid.NewGuid()}.json"), serializedData);
 
         }

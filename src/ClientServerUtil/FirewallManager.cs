@@ -138,12 +138,12 @@ namespace LLEAP.ClientServer.Util
         {
             try
             {
-                using (var hklm = RegistryAccessor.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile", false))
+                using (var standardProfileKey = RegistryAccessor.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile", false))
                 {
-                    if (hklm == null)
+                    if (standardProfileKey == null)
                         return true;
 
-                    object enableFirewall = hklm.GetValue("EnableFirewall", null);
+                    object enableFirewall = standardProfileKey.GetValue("EnableFirewall", null);
                     if (enableFirewall == null)
                         return true;
 
