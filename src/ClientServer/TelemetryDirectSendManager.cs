@@ -13,7 +13,7 @@ namespace LLEAP.ClientServer.Util
     public class TelemetryDirectSendManager
     {
         static readonly TelemetryDirectSendManager _instance = new TelemetryDirectSendManager();
-        readonly LleapSimulationEventHubHandlerService? _handler = LleapSimulationEventHubHandlerService.Instance(System.Reflection.Assembly.GetExecutingAssembly());
+        readonly LleapSimulationEventHubHandlerService? _handler = LleapSimulationEventHubHandlerService.Instance(Assembly.GetExecutingAssembly());
 
         private const string MAIN_APPLICATION = "ri_app";
 
@@ -42,7 +42,7 @@ namespace LLEAP.ClientServer.Util
             var endEvent = IoTEvent.MakeEvent(ApplicationSessionManager.Get().MakeApplicationEndEvent(dueToError), MAIN_APPLICATION, ApplicationSessionManager.Get().ApplicationSessionId);
             SendEvent(endEvent);
         }
-        private void SendEvent<T>(Laerdal.Events.Models.Base.Event<T> data)
+        private void SendEvent<T>(Event<T> data)
             where T : class
         {
             _handler?.SendEventAsync(data);

@@ -63,8 +63,8 @@ namespace LLEAP.ClientServer.Util
                 Application = new Application
                 {
                     Locale = System.Globalization.CultureInfo.InstalledUICulture.TwoLetterISOLanguageName,
-                    ApplicationStartTimestamp = (startTimestamp != 0 ? startTimestamp : new long?()),
-                    ApplicationReadyTimestamp = (readyTimestamp != 0 ? readyTimestamp : new long?())
+                    ApplicationStartTimestamp = startTimestamp != 0 ? startTimestamp : null,
+                    ApplicationReadyTimestamp = readyTimestamp != 0 ? readyTimestamp : null
                 },
                 Device = _deviceObject
             };

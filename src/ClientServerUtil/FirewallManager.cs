@@ -188,7 +188,7 @@ namespace LLEAP.ClientServer.Util
             string buildFolder = System.Configuration.ConfigurationManager.AppSettings["buildfolder"];
             if (buildFolder != null && buildFolder.Length > 0)
             {
-                buildFolder = FirewallManager.GetAbsolutePath(buildFolder.Replace('/', Path.DirectorySeparatorChar));
+                buildFolder = GetAbsolutePath(buildFolder.Replace('/', Path.DirectorySeparatorChar));
 
                 path = Path.Combine(buildFolder, dir);
                 if (Directory.Exists(path))
@@ -196,7 +196,7 @@ namespace LLEAP.ClientServer.Util
             }
 
             // Try the install folder
-            string installFolder = FirewallManager.GetInstallPath();
+            string installFolder = GetInstallPath();
             path = Path.Combine(installFolder, dir);
             if (Directory.Exists(path))
                 return path;
@@ -228,22 +228,22 @@ namespace LLEAP.ClientServer.Util
             catch (Exception) { }
 
             // Locate the development build folder, and the Release and Debug folders, which might be there.
-            installFolder = FirewallManager.GetApplicationPath();
+            installFolder = GetApplicationPath();
             path = Path.Combine(installFolder, dir);
             if (Directory.Exists(path))
                 return path;
 
             // Try from the Debug and Release
-            path = Path.Combine(FirewallManager.GetDevelopmentBuildPath(), "AuxiliaryTools", dir);
+            path = Path.Combine(GetDevelopmentBuildPath(), "AuxiliaryTools", dir);
             if (Directory.Exists(path))
                 return path;
 
             // Try from the build root
-            path = Path.Combine(FirewallManager.GetDevelopmentBuildPath(), dir);
+            path = Path.Combine(GetDevelopmentBuildPath(), dir);
             if (Directory.Exists(path))
                 return path;
 
-            path = FirewallManager.GetDevelopmentBuildPath();
+            path = GetDevelopmentBuildPath();
             if (path.Length > 0)
                 path = Path.Combine(path, "ri", dir);
 

@@ -53,8 +53,7 @@ namespace LLEAP.ClientServer.Util
 
         private static long ToUnixTimeMs(DateTime dateTime)
         {
-            var dt = new DateTimeOffset(dateTime.ToUniversalTime());
-            return dt.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(dateTime.ToUniversalTime()).ToUnixTimeMilliseconds();
         }
 
         #endregion

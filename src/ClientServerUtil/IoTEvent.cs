@@ -19,7 +19,7 @@ namespace LLEAP.ClientServer.Util
                 EventUid = Guid.NewGuid().ToString(),
                 EventTimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 DeviceUid = GetBiosUuid(),
-                DeviceSerialNumber = serialNumber == null ? GetBiosSerialNumber() : serialNumber,
+                DeviceSerialNumber = serialNumber ?? GetBiosSerialNumber(),
 
                 ApplicationName = applicationName,
                 ApplicationNamespace = MAIN_APPLICATION_NAMESPACE,

@@ -1,5 +1,4 @@
 using System;
-using Krugertech.IO.Smart;
 
 namespace LLEAP.ClientServer.Util
 {

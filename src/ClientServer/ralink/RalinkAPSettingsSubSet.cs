@@ -44,11 +44,9 @@ namespace LLEAP.ClientServer.Util
             Dictionary<string, string> settings = ReadSubsetFromRegistry(new string[] { "Channel" });
             try
             {
-                uint channel;
                 if (settings.TryGetValue("Channel", out var str))
                 {
-                    channel = uint.Parse(str);
-                    return channel;
+                    return uint.Parse(str);
                 }
                 else
                 {
@@ -216,24 +214,24 @@ namespace LLEAP.ClientServer.Util
         public void ReadSettingsFromXML(XmlReader xr)
         {
             xr.ReadStartElement();
-            NetworkType = xr.ReadElementString("NetworkType").ToString();
-            DeviceDescription = xr.ReadElementString("ActiveDevice").ToString();
-            CountryRegion = xr.ReadElementString("CountryRegion").ToString();
-            CountryRegionABand = xr.ReadElementString("CountryRegionABand").ToString();
-            OpMode = xr.ReadElementString("OpMode").ToString();
-            WirelessMode = xr.ReadElementString("WirelessMode").ToString();
-            Channel = xr.ReadElementString("Channel").ToString();
-            SSID = xr.ReadElementString("SSID").ToString();
-            HideSSID = xr.ReadElementString("HideSSID").ToString();
-            Radio = xr.ReadElementString("Radio").ToString();
-            AuthenType = xr.ReadElementString("AuthenType").ToString();
-            Encryption = xr.ReadElementString("Encryption").ToString();
-            SecurityKey = xr.ReadElementString("SecurityKey").ToString();
-            IPAddress = xr.ReadElementString("IPAddress").ToString();
-            DHCPEnabled = xr.ReadElementString("DHCPEnabled").ToString();
-            SubnetMask = xr.ReadElementString("SubnetMask").ToString();
-            DefaultGateway = xr.ReadElementString("DefaultGateway").ToString();
-            NameServer = xr.ReadElementString("NameServer").ToString();
+            NetworkType = xr.ReadElementString("NetworkType");
+            DeviceDescription = xr.ReadElementString("ActiveDevice");
+            CountryRegion = xr.ReadElementString("CountryRegion");
+            CountryRegionABand = xr.ReadElementString("CountryRegionABand");
+            OpMode = xr.ReadElementString("OpMode");
+            WirelessMode = xr.ReadElementString("WirelessMode");
+            Channel = xr.ReadElementString("Channel");
+            SSID = xr.ReadElementString("SSID");
+            HideSSID = xr.ReadElementString("HideSSID");
+            Radio = xr.ReadElementString("Radio");
+            AuthenType = xr.ReadElementString("AuthenType");
+            Encryption = xr.ReadElementString("Encryption");
+            SecurityKey = xr.ReadElementString("SecurityKey");
+            IPAddress = xr.ReadElementString("IPAddress");
+            DHCPEnabled = xr.ReadElementString("DHCPEnabled");
+            SubnetMask = xr.ReadElementString("SubnetMask");
+            DefaultGateway = xr.ReadElementString("DefaultGateway");
+            NameServer = xr.ReadElementString("NameServer");
 
             xr.ReadEndElement();
         }

@@ -12,14 +12,12 @@ namespace LLEAP.ClientServer.Util
     {
         public static string GetAccessFolder()
         {
-            string result = Path.Combine("Status");
-            return result;
+            return "Status";
         }
 
         public static string GetStorageFile(string baseFolder)
         {
-            string result = Path.Combine(baseFolder, "smartdrive.json");
-            return result;
+            return Path.Combine(baseFolder, "smartdrive.json");
         }
         private static int? GetAttributeValue(Drive drive, string name)
         {
@@ -27,7 +25,7 @@ namespace LLEAP.ClientServer.Util
             {
                 if (attr.Name != null && attr.Name.Equals(name))
                 {
-                    return (attr.HasData) ? attr.Current : new int?();
+                    return attr.HasData ? attr.Current : null;
                 }
 
             }
@@ -60,7 +58,7 @@ namespace LLEAP.ClientServer.Util
 
         public static SmartDiskData? CollectData(string baseFolder, Action<string> logCallback)
         {
-            SmartDiskData? data = new() { };
+            SmartDiskData data = new SmartDiskData();
             try
             {
                 logCallback?.Invoke($"SmartDiskData CollectData");
