@@ -152,7 +152,7 @@ namespace LLEAP.ClientServer.Util
             return values;
         }
 
-        private IRegistryKey? GetOrCreateDefaultProfileRegistryKey(IRegistryKey rootKey, bool writeable, bool adhoc)
+        private IRegistryKey? OpenDefaultProfileRegistryKey(IRegistryKey rootKey, bool writeable, bool adhoc)
         {
             var defaultStationKey = rootKey.OpenSubKey(DefaultProfileRegistryPath, writeable);
 
@@ -182,7 +182,7 @@ namespace LLEAP.ClientServer.Util
 
             if (OpMode == "0") // 0 = STA mode, DHCP usage; we need to find stuff in the station profile instead
             {
-                var defaultStationKey = GetOrCreateDefaultProfileRegistryKey(deviceSubKey, false, false);
+                var defaultStationKey = OpenDefaultProfileRegistryKey(deviceSubKey, false, false);
                 if (defaultStationKey != null)
                 {
                     SSID = defaultStationKey.GetValue("SSID", "").ToString();
